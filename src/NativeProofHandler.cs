@@ -56,6 +56,9 @@ internal sealed class NativeProofHandler(
         {
             bool tokenRequest = request.Options.TryGetValue(TokenRequest, out bool isToken) && isToken;
             request.Options.TryGetValue(ProofKey, out string? privateKey);
+            // A request sent inside a scope without its own header carries the scope's token.
+            if (!tokenRequest && clone.Headers.Authorization is null && s_requestAuthentication.Value is { } scoped)
+                clone.Headers.Authorization = new AuthenticationHeaderValue("DPoP", scoped.Token);
             AuthenticationHeaderValue? authorization = clone.Headers.Authorization;
             // For ordinary DPoP-authorized requests, the scoped authentication is used when its
             // token matches, otherwise the callback's. An explicit ProofKey option takes
