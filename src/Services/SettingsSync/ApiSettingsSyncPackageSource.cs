@@ -66,7 +66,7 @@ internal sealed class ApiSettingsSyncPackageSource : ISettingsSyncPackageSource
         while (true)
         {
             var page = (await _app.SendAuthenticatedAsync(
-                (_, token) => _app.Library.GetLibrary(token, offset, PageSize),
+                (_, token) => _app.Library.GetLibrary(offset, PageSize),
                 cancellationToken,
                 user).ConfigureAwait(false)).Value;
             var before = names.Count;

@@ -52,7 +52,7 @@ internal enum SettingsSyncStatusKind
 
     Syncing,
 
-    Error,
+    Failed,
 
     /// <summary>
     /// SettingsSyncStopReason gives the cause.

@@ -237,7 +237,7 @@ internal abstract class SettingsSyncScopedDocument : SettingsSyncDocument, ISett
             // Environment-only values are taken from the file only when it came from this same
             // environment.
             if (Rules.IsSynced(key, out SettingSyncScope scope)
-                && (scope != SettingSyncScope.OwnEnvironmentOnly || context.IsSameEnvironment))
+                && (scope != SettingSyncScope.OwnEnvironmentOnly || context.SameEnvironment))
             {
                 imported[key] = value;
             }
