@@ -294,7 +294,7 @@ internal sealed partial class SettingsSyncService
             return
             [
                 .. writes.Where(write => write.Slot == SettingsSyncSlot.Environment && !SettingsSyncScopes.IsOwnEnvironmentOnly(write.Key))
-                          .Select(write => { write.EnvironmentId = environmentId; return write; })
+                          .Select(write => write with { EnvironmentId = environmentId })
             ];
         }))
         {

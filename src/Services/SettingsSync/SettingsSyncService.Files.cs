@@ -84,7 +84,7 @@ internal sealed partial class SettingsSyncService
             }
             // A part that is not an object, or that the document rejects, fails the whole file.
             if (node is not JsonObject part || !((ISettingsSyncFileDocument)candidate).IsFilePart(part))
-                throw new SettingsSyncFileException(SettingsSyncFileError.Malformed);
+                throw new SettingsSyncFileException("The settings file holds a part that cannot be read.", SettingsSyncFileError.Malformed);
 
             targets.Add((candidate, part));
         }

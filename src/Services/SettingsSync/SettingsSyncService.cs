@@ -378,7 +378,7 @@ internal sealed partial class SettingsSyncService : IDisposable
         {
             // Only the one key is applied, and the UI culture event is raised just when that key
             // was actually applied.
-            SettingsSyncSettingsDocument.ApplyResult result = _settings.ApplyValues(
+            SettingsSyncApplyResult result = _settings.ApplyValues(
                 new Dictionary<string, JsonNode?> { [key] = value });
 
             if (result.AppliedKeys.Contains("View.UICulture"))
