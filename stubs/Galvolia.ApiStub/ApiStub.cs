@@ -5,7 +5,7 @@
  * redirect URI with a code and the state. The token endpoint checks the PKCE S256 verifier and the
  * DPoP proof (ES256 signature over the proof's own key, method, URI and time) and binds the tokens
  * to the key's thumbprint. The API routes take a DPoP-bound access token and keep each account's
- * library in memory.
+ * library and settings sync documents in memory.
  */
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -140,6 +140,7 @@ public static class ApiStub
             }
         });
 
+        SettingsSyncRoutes.Map(app);
         // more routes
         return app;
     }
@@ -158,6 +159,11 @@ public sealed class StubStore(TimeSpan accessTokenLifetime)
     private readonly ConcurrentDictionary<string, List<string>> _libraries = new();
 
     public List<string> Library(string account) => _libraries.GetOrAdd(account, _ => []);
+
+    /// <summary>The account's settings sync documents; tests change them as another install would.</summary>
+    public Dictionary<string, SettingsSyncRoutes.Document> SettingsDocuments(string account) =>
+        _settingsDocuments.GetOrAdd(account, _ => new(StringComparer.Ordinal));
+    private readonly ConcurrentDictionary<string, Dictionary<string, SettingsSyncRoutes.Document>> _settingsDocuments = new();
 
     /// <summary>Ends an access token's life now, as the real service does when it expires.</summary>
     public void Expire(string accessToken)

@@ -103,10 +103,10 @@ internal sealed partial class SettingsSyncService
         // name.
         ReloadEnvironmentName();
         JsonObject content = SettingsSyncDocument.CopyOrCreate(document.Content);
-        // The entry is written into a copy, not into the cached content, and the name is updated
-        // only when it was not renamed here.
+        // The entry is written into a copy, not into the cached content, without touching
+        // lastSyncAt, which would always differ.
         SettingsSyncEnvironmentsDocument.Upsert(content, EnvironmentSnapshot(),
-            _clientVersion, _time.GetUtcNow(), updateName: !_environmentTouched, InstalledPackages());
+            _clientVersion, _time.GetUtcNow(), touch: false, InstalledPackages());
         // The page already lists what this process has now, so nothing is worth uploading.
         return SettingsSyncJson.DeepEquals(content, document.Content);
     }
