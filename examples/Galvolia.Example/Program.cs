@@ -71,7 +71,13 @@ async Task RunAsync()
         ?? throw new InvalidOperationException("Settings sync cannot use the home folder.");
     sync.Start();
     await sync.EnableAsync(SettingsSyncEnableChoice.Enable);
-    configuration.EditorConfig.FontSize.Value += 1;
+    await sync.SyncNowAsync();
+    // The theme is shared by every install of the account: a second run in another home folder
+    // prints the value the first one set.
+    Console.WriteLine($"theme from the account: {configuration.ViewConfig.Theme.Value}");
+    configuration.ViewConfig.Theme.Value = $"Theme set in {Path.GetFileName(home)}";
+    // ReactiveProperty reports the change through the dispatcher; let it run before syncing.
+    Dispatcher.UIThread.RunJobs();
     await sync.SyncNowAsync();
     Console.WriteLine($"sync: {sync.Status.Value.Kind}, last {sync.Status.Value.LastSyncAt:O}, error {sync.Status.Value.Error}");
     foreach (SettingsSyncDocumentInfo document in (await sync.GetCloudSummaryAsync()).Documents)

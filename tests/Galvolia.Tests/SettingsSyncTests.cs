@@ -1,0 +1,51 @@
+using System.Text.Json.Nodes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Galvolia.Api;
+using Galvolia.Api.Services.SettingsSync;
+using Galvolia.Configuration;
+
+namespace Galvolia.Tests;
+
+public class SettingsSyncTests
+{
+    private static SettingsSyncService Install(GalvoliaApiApplication app, GlobalConfiguration configuration) =>
+        SettingsSyncService.Create(app, configuration, new ContextCommandManager(),
+            Directory.CreateTempSubdirectory("galvolia-home-").FullName)!;
+
+    [AvaloniaFact]
+    public async Task ASettingMadeInOneInstallArrivesInAnother()
+    {
+        using var firstApp = await StubServer.SignInAsync("erin");
+        using var secondApp = await StubServer.SignInAsync("erin");
+        GlobalConfiguration first = new(), second = new();
+        using var firstSync = Install(firstApp, first);
+        using var secondSync = Install(secondApp, second);
+        firstSync.Start();
+        secondSync.Start();
+        await firstSync.EnableAsync(SettingsSyncEnableChoice.Enable);
+        await secondSync.EnableAsync(SettingsSyncEnableChoice.Enable);
+
+        first.ViewConfig.Theme.Value = "Dark";
+        Dispatcher.UIThread.RunJobs();
+        await firstSync.SyncNowAsync();
+        await secondSync.SyncNowAsync();
+
+        Assert.Equal("Dark", second.ViewConfig.Theme.Value);
+        Assert.Null(secondSync.Status.Value.Error);
+    }
+
+    [AvaloniaFact]
+    public async Task RefusesASettingsFileOfANewerFormat()
+    {
+        using var app = await StubServer.SignInAsync("frank");
+        using var sync = Install(app, new GlobalConfiguration());
+        sync.Start();
+        JsonObject file = JsonNode.Parse((await sync.ExportAsync()).Content)!.AsObject();
+        file["version"] = file["version"]!.GetValue<int>() + 1;
+
+        var refused = await Assert.ThrowsAsync<SettingsSyncFileException>(() =>
+            sync.ReadImportAsync(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(file.ToJsonString()))));
+        Assert.Equal(SettingsSyncFileError.NewerFormat, refused.Error);
+    }
+}
