@@ -76,8 +76,6 @@ async Task RunAsync()
     // prints the value the first one set.
     Console.WriteLine($"theme from the account: {configuration.ViewConfig.Theme.Value}");
     configuration.ViewConfig.Theme.Value = $"Theme set in {Path.GetFileName(home)}";
-    // ReactiveProperty reports the change through the dispatcher; let it run before syncing.
-    Dispatcher.UIThread.RunJobs();
     await sync.SyncNowAsync();
     Console.WriteLine($"sync: {sync.Status.Value.Kind}, last {sync.Status.Value.LastSyncAt:O}, error {sync.Status.Value.Error}");
     foreach (SettingsSyncDocumentInfo document in (await sync.GetCloudSummaryAsync()).Documents)

@@ -4,6 +4,7 @@
  * until TakeDeserializeFailures reads them.
  */
 using System.ComponentModel;
+using System.Reactive.Concurrency;
 
 using Reactive.Bindings;
 
@@ -23,7 +24,8 @@ internal abstract class ConfigurationBase
 
     protected ReactiveProperty<T> Setting<T>(T initial)
     {
-        ReactiveProperty<T> property = new(initial, ReactivePropertyMode.DistinctUntilChanged);
+        // Raised on the thread that sets the value, so settings sync can tell its own populate apart.
+        ReactiveProperty<T> property = new(ImmediateScheduler.Instance, initial, ReactivePropertyMode.DistinctUntilChanged);
         ((INotifyPropertyChanged)property).PropertyChanged += (_, _) => Changed?.Invoke(this, EventArgs.Empty);
         return property;
     }

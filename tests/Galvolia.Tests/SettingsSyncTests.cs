@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Galvolia.Api;
 using Galvolia.Api.Services.SettingsSync;
 using Galvolia.Configuration;
@@ -27,12 +26,52 @@ public class SettingsSyncTests
         await secondSync.EnableAsync(SettingsSyncEnableChoice.Enable);
 
         first.ViewConfig.Theme.Value = "Dark";
-        Dispatcher.UIThread.RunJobs();
         await firstSync.SyncNowAsync();
         await secondSync.SyncNowAsync();
 
         Assert.Equal("Dark", second.ViewConfig.Theme.Value);
         Assert.Null(secondSync.Status.Value.Error);
+    }
+
+    [AvaloniaFact]
+    public async Task MergesAChangeSentAgainstAStaleRevision()
+    {
+        using var firstApp = await StubServer.SignInAsync("ida");
+        using var secondApp = await StubServer.SignInAsync("ida");
+        GlobalConfiguration first = new(), second = new();
+        using var firstSync = Install(firstApp, first);
+        using var secondSync = Install(secondApp, second);
+        firstSync.Start();
+        secondSync.Start();
+        await firstSync.EnableAsync(SettingsSyncEnableChoice.Enable);
+        await secondSync.EnableAsync(SettingsSyncEnableChoice.Enable);
+
+        first.ViewConfig.Theme.Value = "Dark";
+        second.EditorConfig.AutoSave.Value = false;
+        await firstSync.SyncNowAsync();
+        // The second install still holds the revision before the first one's change.
+        await secondSync.SyncNowAsync();
+        await firstSync.SyncNowAsync();
+
+        Assert.Equal("Dark", second.ViewConfig.Theme.Value);
+        Assert.False(second.EditorConfig.AutoSave.Value);
+        Assert.False(first.EditorConfig.AutoSave.Value);
+        Assert.Null(secondSync.Status.Value.Error);
+    }
+
+    [AvaloniaFact]
+    public async Task AnotherAccountSigningInTurnsSyncOff()
+    {
+        using var app = await StubServer.SignInAsync("jack");
+        using var sync = Install(app, new GlobalConfiguration());
+        sync.Start();
+        await sync.EnableAsync(SettingsSyncEnableChoice.Enable);
+        Assert.Equal(SettingsSyncStatusKind.Idle, sync.Status.Value.Kind);
+
+        await app.SignInAsync((uri, ct) => StubServer.FollowAsync(uri, "kate", ct), CancellationToken.None);
+
+        Assert.Equal(SettingsSyncStatusKind.Off, sync.Status.Value.Kind);
+        Assert.Empty((await sync.GetCloudSummaryAsync()).Documents);
     }
 
     [AvaloniaFact]
