@@ -60,6 +60,30 @@ public class SettingsSyncTests
     }
 
     [AvaloniaFact]
+    public async Task AChangeScopedToThisEnvironmentStaysThere()
+    {
+        using var firstApp = await StubServer.SignInAsync("lena");
+        using var secondApp = await StubServer.SignInAsync("lena");
+        GlobalConfiguration first = new(), second = new();
+        using var firstSync = Install(firstApp, first);
+        using var secondSync = Install(secondApp, second);
+        firstSync.Start();
+        secondSync.Start();
+        await firstSync.EnableAsync(SettingsSyncEnableChoice.Enable);
+        await secondSync.EnableAsync(SettingsSyncEnableChoice.Enable);
+
+        firstSync.EditScope = SettingsSyncEditScope.ThisEnvironment;
+        first.ViewConfig.Theme.Value = "Dark";
+        await firstSync.SyncNowAsync();
+        await secondSync.SyncNowAsync();
+
+        Assert.Equal("System", second.ViewConfig.Theme.Value);
+        SettingsSyncKeyValues theme = firstSync.GetKeyValues("View.Theme");
+        Assert.Equal("System", theme.Default!.GetValue<string>());
+        Assert.Equal("Dark", theme.EnvironmentValues[theme.ThisEnvironmentId]!.GetValue<string>());
+    }
+
+    [AvaloniaFact]
     public async Task AnotherAccountSigningInTurnsSyncOff()
     {
         using var app = await StubServer.SignInAsync("jack");
