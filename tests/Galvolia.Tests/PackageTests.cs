@@ -56,4 +56,36 @@ public class PackageTests
         Assert.False(PackageCompatibility.SupportsGalvoliaVersion("[1.0.0, 2.0.0)", NuGetVersion.Parse("2.0.0")));
         Assert.True(PackageCompatibility.SupportsGalvoliaVersion("not a range", NuGetVersion.Parse("2.0.0")));
     }
+
+    [Fact]
+    public void ARememberedNameIsSavedOnceThePackageIsInstalled()
+    {
+        Environment.SetEnvironmentVariable("GALVOLIA_APP_ROOT", _root);
+        string file = Path.Combine(_root, "packageDisplayNames.json");
+        var names = new PackageDisplayNames(file);
+        names.Remember("Acme.Shapes", "  Shapes ");
+        Assert.Equal("Shapes", names.GetName(Package("acme.shapes")));
+        // Not installed yet: the name is kept for this session only.
+        Assert.Null(new PackageDisplayNames(file).Find("Acme.Shapes"));
+
+        Directory.CreateDirectory(Path.Combine(Helper.InstallPath, "Acme.Shapes.1.0.0"));
+        names.KeepInstalled("Acme.Shapes");
+        Assert.Equal("Shapes", new PackageDisplayNames(file).Find("ACME.SHAPES"));
+        Assert.Equal("Circle Tools", names.GetName(Package("Acme.Circles", "Circle Tools")));
+    }
+
+    [Fact]
+    public async Task AHeldPackageFileLockKeepsASecondTakerWaitingUntilReleased()
+    {
+        string path = Path.Combine(_root, "locks", "package.lock");
+        FileStream held = PackageFileLock.Acquire(path);
+        Task<FileStream> waiting = PackageFileLock.AcquireAsync(path, CancellationToken.None);
+        await Task.Delay(200);
+        Assert.False(waiting.IsCompleted);
+
+        held.Dispose();
+        using FileStream taken = await waiting.WaitAsync(TimeSpan.FromSeconds(10));
+        using var cancel = new CancellationTokenSource(100);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PackageFileLock.AcquireAsync(path, cancel.Token));
+    }
 }
