@@ -83,9 +83,13 @@ async Task RunAsync()
     foreach (SettingsSyncEnvironmentInfo environment in sync.GetEnvironments())
         Console.WriteLine($"environment: {environment.Name}");
 
-    SettingsSyncFileExport export = await sync.ExportAsync();
-    SettingsSyncFileImport import = await sync.ReadImportAsync(new MemoryStream(export.Content));
-    Console.WriteLine($"settings file: {export.Content.Length} bytes, documents {string.Join(", ", import.Documents)}");
+    string settingsFile = Path.Combine(home, "settings.json");
+    await File.WriteAllBytesAsync(settingsFile, (await sync.ExportAsync()).Content);
+    SettingsSyncFileImport import;
+    await using (FileStream file = File.OpenRead(settingsFile))
+        import = await sync.ReadImportAsync(file);
+    SettingsSyncFileImportResult imported = await sync.ImportAsync(import);
+    Console.WriteLine($"settings file {settingsFile}: imported {string.Join(", ", imported.Imported)}");
 
     CheckPackage();
 }
