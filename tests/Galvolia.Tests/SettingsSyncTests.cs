@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using Galvolia.Api;
@@ -25,11 +26,15 @@ public class SettingsSyncTests
         await firstSync.EnableAsync(SettingsSyncEnableChoice.Enable);
         await secondSync.EnableAsync(SettingsSyncEnableChoice.Enable);
 
+        CultureInfo? culture = null;
+        secondSync.UICultureChangedBySync += (_, changed) => culture = changed;
         first.ViewConfig.Theme.Value = "Dark";
+        first.ViewConfig.UICulture.Value = CultureInfo.GetCultureInfo("fr-FR");
         await firstSync.SyncNowAsync();
         await secondSync.SyncNowAsync();
 
         Assert.Equal("Dark", second.ViewConfig.Theme.Value);
+        Assert.Equal("fr-FR", culture?.Name);
         Assert.Null(secondSync.Status.Value.Error);
     }
 
