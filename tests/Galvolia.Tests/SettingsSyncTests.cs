@@ -2,8 +2,12 @@ using System.Globalization;
 using System.Text.Json.Nodes;
 using Avalonia.Headless.XUnit;
 using Galvolia.Api;
+using Galvolia.Api.Clients;
+using Galvolia.Api.Objects;
 using Galvolia.Api.Services.SettingsSync;
 using Galvolia.Configuration;
+using NuGet.Packaging.Core;
+using NuGet.Versioning;
 
 namespace Galvolia.Tests;
 
@@ -86,6 +90,26 @@ public class SettingsSyncTests
         SettingsSyncKeyValues theme = firstSync.GetKeyValues("View.Theme");
         Assert.Equal("System", theme.Default!.GetValue<string>());
         Assert.Equal("Dark", theme.EnvironmentValues[theme.ThisEnvironmentId]!.GetValue<string>());
+    }
+
+    [AvaloniaFact]
+    public async Task SuggestsALibraryPackageThatAnotherEnvironmentHasInstalled()
+    {
+        using var firstApp = await StubServer.SignInAsync("mona");
+        using var secondApp = await StubServer.SignInAsync("mona");
+        await firstApp.SendAuthenticatedAsync((_, _) =>
+            firstApp.Library.AcquirePackage(new AcquirePackageRequest { Name = "galvolia.shapes" }), CancellationToken.None);
+        firstApp.GetResource<InstalledPackageRepository>().SetProfilePackages([new PackageIdentity("Galvolia.Shapes", NuGetVersion.Parse("1.0.0"))]);
+        secondApp.GetResource<InstalledPackageRepository>().SetProfilePackages([]);
+        using var firstSync = Install(firstApp, new GlobalConfiguration());
+        using var secondSync = Install(secondApp, new GlobalConfiguration());
+        IReadOnlyList<string>? suggested = null;
+        secondSync.PackagesSuggested += (_, names) => suggested = names;
+
+        await firstSync.EnableAsync(SettingsSyncEnableChoice.Enable);
+        await secondSync.EnableAsync(SettingsSyncEnableChoice.Enable);
+
+        Assert.Equal(["Galvolia.Shapes"], suggested);
     }
 
     [AvaloniaFact]
