@@ -67,7 +67,9 @@ async Task RunAsync()
         Console.WriteLine($"library: {item.Package.Name}");
 
     var configuration = new GlobalConfiguration();
-    using SettingsSyncService sync = SettingsSyncService.Create(app, configuration, new ContextCommandManager(), home)
+    var preferences = new DefaultPreferences();
+    using SettingsSyncService sync = SettingsSyncService.Create(app, configuration, new ContextCommandManager(), home,
+            [new SettingsSyncPickerPinsDocument(preferences)])
         ?? throw new InvalidOperationException("Settings sync cannot use the home folder.");
     sync.Start();
     await sync.EnableAsync(SettingsSyncEnableChoice.Enable);
@@ -75,7 +77,9 @@ async Task RunAsync()
     // The theme is shared by every install of the account: a second run in another home folder
     // prints the value the first one set.
     Console.WriteLine($"theme from the account: {configuration.ViewConfig.Theme.Value}");
+    Console.WriteLine($"pinned fonts from the account: {preferences.Get("FontManager.PinnedItems", "[]")}");
     configuration.ViewConfig.Theme.Value = $"Theme set in {Path.GetFileName(home)}";
+    preferences.Set("FontManager.PinnedItems", $"[\"Font pinned in {Path.GetFileName(home)}\"]");
     await sync.SyncNowAsync();
     Console.WriteLine($"sync: {sync.Status.Value.Kind}, last {sync.Status.Value.LastSyncAt:O}, error {sync.Status.Value.Error}");
     foreach (SettingsSyncDocumentInfo document in (await sync.GetCloudSummaryAsync()).Documents)
