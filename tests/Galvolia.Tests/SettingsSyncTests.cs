@@ -69,7 +69,7 @@ public class SettingsSyncTests
     }
 
     [AvaloniaFact]
-    public async Task AChangeScopedToThisEnvironmentStaysThere()
+    public async Task AChangeScopedToAnEnvironmentStaysThere()
     {
         using var firstApp = await StubServer.SignInAsync("lena");
         using var secondApp = await StubServer.SignInAsync("lena");
@@ -90,6 +90,15 @@ public class SettingsSyncTests
         SettingsSyncKeyValues theme = firstSync.GetKeyValues("View.Theme");
         Assert.Equal("System", theme.Default!.GetValue<string>());
         Assert.Equal("Dark", theme.EnvironmentValues[theme.ThisEnvironmentId]!.GetValue<string>());
+
+        // The second install edits the first one's own value, and only the first one takes it.
+        string firstId = secondSync.GetEnvironments().Single(environment => !environment.IsThisEnvironment).Id;
+        using (SettingsSyncEnvironmentEditSession session = secondSync.EditEnvironment(firstId)!)
+            session.Configuration.ViewConfig.Theme.Value = "Light";
+        await secondSync.SyncNowAsync();
+        await firstSync.SyncNowAsync();
+        Assert.Equal("Light", first.ViewConfig.Theme.Value);
+        Assert.Equal("System", second.ViewConfig.Theme.Value);
     }
 
     [AvaloniaFact]
