@@ -13,8 +13,9 @@ namespace Galvolia.Tests;
 
 public class SettingsSyncTests
 {
-    private static SettingsSyncService Install(GalvoliaApiApplication app, GlobalConfiguration configuration) =>
-        SettingsSyncService.Create(app, configuration, new ContextCommandManager(),
+    private static SettingsSyncService Install(GalvoliaApiApplication app, GlobalConfiguration configuration,
+        ContextCommandManager? commands = null) =>
+        SettingsSyncService.Create(app, configuration, commands ?? new ContextCommandManager(),
             Directory.CreateTempSubdirectory("galvolia-home-").FullName)!;
 
     [AvaloniaFact]
@@ -23,8 +24,9 @@ public class SettingsSyncTests
         using var firstApp = await StubServer.SignInAsync("erin");
         using var secondApp = await StubServer.SignInAsync("erin");
         GlobalConfiguration first = new(), second = new();
-        using var firstSync = Install(firstApp, first);
-        using var secondSync = Install(secondApp, second);
+        ContextCommandManager firstCommands = new(), secondCommands = new();
+        using var firstSync = Install(firstApp, first, firstCommands);
+        using var secondSync = Install(secondApp, second, secondCommands);
         firstSync.Start();
         secondSync.Start();
         await firstSync.EnableAsync(SettingsSyncEnableChoice.Enable);
@@ -33,12 +35,14 @@ public class SettingsSyncTests
         CultureInfo? culture = null;
         secondSync.UICultureChangedBySync += (_, changed) => culture = changed;
         first.ViewConfig.Theme.Value = "Dark";
+        firstCommands.SetBinding("File.Save", "Ctrl+S");
         first.ViewConfig.UICulture.Value = CultureInfo.GetCultureInfo("fr-FR");
         await firstSync.SyncNowAsync();
         await secondSync.SyncNowAsync();
 
         Assert.Equal("Dark", second.ViewConfig.Theme.Value);
         Assert.Equal("fr-FR", culture?.Name);
+        Assert.Equal("Ctrl+S", secondCommands.Bindings["File.Save"]);
         Assert.Null(secondSync.Status.Value.Error);
     }
 
