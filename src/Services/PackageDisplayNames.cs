@@ -73,12 +73,9 @@ internal sealed class PackageDisplayNames
             // A null answer is still stored, and it hides any saved name for the rest of the
             // session because FindCore finds the key.
             _answered[packageId] = normalized;
-            if (!SaveIfInstalled(packageId, normalized))
-            {
-                // Leaving here means Changed is not raised for a package that is not installed,
-                // even though the answer was kept in memory.
-                return;
-            }
+            // A package that is not installed keeps the answer in memory only; Changed is still
+            // raised, as lookups return the new name.
+            SaveIfInstalled(packageId, normalized);
         }
 
         if (changed)

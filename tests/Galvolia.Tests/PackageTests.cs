@@ -63,7 +63,10 @@ public class PackageTests
         Environment.SetEnvironmentVariable("GALVOLIA_APP_ROOT", _root);
         string file = Path.Combine(_root, "packageDisplayNames.json");
         var names = new PackageDisplayNames(file);
+        int changes = 0;
+        names.Changed += () => changes++;
         names.Remember("Acme.Shapes", "  Shapes ");
+        Assert.Equal(1, changes);
         Assert.Equal("Shapes", names.GetName(Package("acme.shapes")));
         // Not installed yet: the name is kept for this session only.
         Assert.Null(new PackageDisplayNames(file).Find("Acme.Shapes"));
