@@ -204,31 +204,33 @@ internal sealed partial class SettingsSyncService
     /// </summary>
     private void PublishStatus()
     {
-        SettingsSyncStateFile state;
-
-        try
-        {
-            // A state that cannot be read leaves the last status in place.
-            state = _store.Locked(_store.ReadState);
-        }
-        catch (Exception exception)
-        {
-            _logger.LogWarning(exception, "Could not read the settings sync state.");
-            return;
-        }
-
-        SettingsSyncAccount? account = Volatile.Read(in _account);
-
-        bool syncing;
-        lock (_gate)
-        {
-            if (_disposed) return;
-            syncing = _syncing;
-        }
-
-        SettingsSyncStatus status = ComputeStatus(state, account, syncing);
+        // Read and stored under one lock, so a status worked out from an older state or syncing
+        // flag is never stored after a newer one.
         lock (_statusGate)
         {
+            SettingsSyncStateFile state;
+
+            try
+            {
+                // A state that cannot be read leaves the last status in place.
+                state = _store.Locked(_store.ReadState);
+            }
+            catch (Exception exception)
+            {
+                _logger.LogWarning(exception, "Could not read the settings sync state.");
+                return;
+            }
+
+            SettingsSyncAccount? account = Volatile.Read(in _account);
+
+            bool syncing;
+            lock (_gate)
+            {
+                if (_disposed) return;
+                syncing = _syncing;
+            }
+
+            SettingsSyncStatus status = ComputeStatus(state, account, syncing);
             _status.Value = status;
         }
     }

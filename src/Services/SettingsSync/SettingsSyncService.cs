@@ -72,7 +72,7 @@ internal sealed partial class SettingsSyncService : IDisposable
     private readonly string _clientVersion;
     /// <summary>
     /// Guards the timers, the queued cycle, the flags, the applied revisions, the local source
-    /// counts and the environment's name; _statusGate only orders writes of the status.
+    /// counts and the environment's name; _statusGate orders the reading and writing of the status.
     /// </summary>
     private readonly object _gate = new();
     private readonly object _statusGate = new();
