@@ -215,7 +215,7 @@ internal sealed partial class SettingsSyncService
             await _runOnUiThread(() =>
             {
                 SettingsSyncApplyResult applied = document.Apply(merged, context, keep);
-                if (ReferenceEquals(document, _settings) && applied.AppliedKeys.Contains("View.UICulture"))
+                if (ReferenceEquals(document, _settings) && applied.AppliedKeys.Contains(SettingsSyncSettingsDocument.UICultureKey))
                     RaiseUICultureChanged();
             }).ConfigureAwait(false);
             MarkApplied(account, document.Name, revision, sources);
@@ -351,7 +351,7 @@ internal sealed partial class SettingsSyncService
             await _runOnUiThread(() =>
             {
                 SettingsSyncApplyResult applied = document.Apply(last.LastSynced, context, last.PendingKeys);
-                if (ReferenceEquals(document, _settings) && applied.AppliedKeys.Contains("View.UICulture"))
+                if (ReferenceEquals(document, _settings) && applied.AppliedKeys.Contains(SettingsSyncSettingsDocument.UICultureKey))
                     RaiseUICultureChanged();
             }).ConfigureAwait(false);
         }

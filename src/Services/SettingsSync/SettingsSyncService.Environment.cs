@@ -92,11 +92,11 @@ internal sealed partial class SettingsSyncService
     {
         // Skipping needs the listed revision to be both applied here and the one in the cached
         // copy.
-        if (!IsAppliedRevision(document: "environments", listed))
+        if (!IsAppliedRevision(document: SettingsSyncEnvironmentsDocument.DocumentName, listed))
             return false;
 
-        SettingsSyncCachedDocument? document = _store.Locked(() => _store.ReadDocument("environments"));
-        if (document is null || document.Revision != listed["environments"])
+        SettingsSyncCachedDocument? document = _store.Locked(() => _store.ReadDocument(SettingsSyncEnvironmentsDocument.DocumentName));
+        if (document is null || document.Revision != listed[SettingsSyncEnvironmentsDocument.DocumentName])
             return false;
 
         // A rename saved by another process is taken first, so the comparison uses the current
@@ -267,14 +267,14 @@ internal sealed partial class SettingsSyncService
         _store.Locked(() =>
         {
             SettingsSyncStateFile state = _store.ReadState();
-            if (!IsRecording(state, "settings") || !IsListed(environmentId))
+            if (!IsRecording(state, SettingsSyncSettingsDocument.DocumentName) || !IsListed(environmentId))
                 return null;
 
             // IsRecording has already required an account id, and only entries of that account's
             // outbox are laid over the copy.
-            IEnumerable<SettingsSyncOutboxEntry> pending = PendingOf(_store.ReadOutbox(), state.AccountId!, "settings");
+            IEnumerable<SettingsSyncOutboxEntry> pending = PendingOf(_store.ReadOutbox(), state.AccountId!, SettingsSyncSettingsDocument.DocumentName);
             return SettingsSyncSettingsDocument.ReadEnvironment(
-                _store.ReadDocument("settings")?.Content, pending, _environment.Id, environmentId);
+                _store.ReadDocument(SettingsSyncSettingsDocument.DocumentName)?.Content, pending, _environment.Id, environmentId);
         });
 
     /// <summary>
@@ -336,7 +336,7 @@ internal sealed partial class SettingsSyncService
     private bool IsListed(string environmentId)
     {
         // Reads the cached copy without taking the store lock; its callers here already hold it.
-        JsonObject? document = _store.ReadDocument("environments")?.Content;
+        JsonObject? document = _store.ReadDocument(SettingsSyncEnvironmentsDocument.DocumentName)?.Content;
         return document is not null && SettingsSyncEnvironmentsDocument.Contains(document, environmentId);
     }
 }

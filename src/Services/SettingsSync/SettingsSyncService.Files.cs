@@ -139,7 +139,7 @@ internal sealed partial class SettingsSyncService
                     recorded |= RecordImported(document, changes);
 
                     if (ReferenceEquals(document, _settings)
-                        && changes.Any(change => change.Key == "View.UICulture"))
+                        && changes.Any(change => change.Key == SettingsSyncSettingsDocument.UICultureKey))
                     {
                         // The culture is read after the import and returned, so the caller can
                         // switch the window's language.

@@ -328,7 +328,7 @@ internal sealed partial class SettingsSyncService : IDisposable
     {
         // The cached environments copy is read under the store lock; a missing copy passes null
         // content, and this environment's id is passed along with it.
-        SettingsSyncCachedDocument? document = _store.Locked(() => _store.ReadDocument("environments"));
+        SettingsSyncCachedDocument? document = _store.Locked(() => _store.ReadDocument(SettingsSyncEnvironmentsDocument.DocumentName));
         return SettingsSyncEnvironmentsDocument.Read(document?.Content, _environment.Id);
     }
 
@@ -364,7 +364,7 @@ internal sealed partial class SettingsSyncService : IDisposable
             SettingsSyncStateFile state = _store.ReadState();
             SettingsSyncOutboxFile outbox = _store.ReadOutbox();
             // Pending entries count only when the outbox belongs to the account in the state file.
-            return (_store.ReadDocument("settings"), PendingOf(outbox, state.AccountId, "settings").ToArray());
+            return (_store.ReadDocument(SettingsSyncSettingsDocument.DocumentName), PendingOf(outbox, state.AccountId, SettingsSyncSettingsDocument.DocumentName).ToArray());
         });
 
         return SettingsSyncSettingsDocument.ReadKeys(document?.Content, pending, keys, _environment.Id);
@@ -381,7 +381,7 @@ internal sealed partial class SettingsSyncService : IDisposable
             SettingsSyncApplyResult result = _settings.ApplyValues(
                 new Dictionary<string, JsonNode?> { [key] = value });
 
-            if (result.AppliedKeys.Contains("View.UICulture"))
+            if (result.AppliedKeys.Contains(SettingsSyncSettingsDocument.UICultureKey))
                 RaiseUICultureChanged();
         });
 
@@ -425,7 +425,7 @@ internal sealed partial class SettingsSyncService : IDisposable
     {
         SettingsSyncCompositeDocument[] composites = documents.OfType<SettingsSyncCompositeDocument>().ToArray();
         // "environments" joins the names because it syncs as a document of its own.
-        string[] names = [.. documents.Select(static document => document.Name), "environments"];
+        string[] names = [.. documents.Select(static document => document.Name), SettingsSyncEnvironmentsDocument.DocumentName];
 
         foreach (SettingsSyncCompositeDocument composite in composites)
         {
