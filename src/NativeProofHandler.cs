@@ -51,7 +51,7 @@ internal sealed class NativeProofHandler(
         };
         foreach (var header in request.Headers) clone.Headers.TryAddWithoutValidation(header.Key, header.Value);
         // Options are copied under the same names, so the transport sees the same keys.
-        foreach (var option in (IEnumerable<KeyValuePair<string, object?>>)request.Options) clone.Options.Set(new HttpRequestOptionsKey<object?>(option.Key), option.Value);
+        foreach (var option in request.Options) clone.Options.Set(new HttpRequestOptionsKey<object?>(option.Key), option.Value);
         try
         {
             bool tokenRequest = request.Options.TryGetValue(TokenRequest, out bool isToken) && isToken;
