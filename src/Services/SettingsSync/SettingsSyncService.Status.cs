@@ -230,8 +230,7 @@ internal sealed partial class SettingsSyncService
                 syncing = _syncing;
             }
 
-            SettingsSyncStatus status = ComputeStatus(state, account, syncing);
-            _status.Value = status;
+            _status.Value = ComputeStatus(state, account, syncing);
         }
     }
 
@@ -274,10 +273,9 @@ internal sealed partial class SettingsSyncService
             }
         }
 
-        SettingsSyncStatus idle = new(SettingsSyncStatusKind.Idle, state.LastSyncAt, null, null, null, syncedDocuments)
+        return new SettingsSyncStatus(SettingsSyncStatusKind.Idle, state.LastSyncAt, null, null, null, syncedDocuments)
         {
             PartsLeftLocal = PartsLeftLocal(state)
         };
-        return idle;
     }
 }

@@ -83,7 +83,7 @@ internal sealed partial class SettingsSyncService : IDisposable
     /// and then once.
     /// </summary>
     private readonly ITimer _periodicTimer;
-    private SettingsSyncAccount? _account = null!;
+    private SettingsSyncAccount? _account;
     /// <summary>
     /// The cycle that has not started yet; a trigger made while it is set joins its task instead of
     /// queuing another.
