@@ -13,10 +13,10 @@ namespace Galvolia.Api.Services.SettingsSync;
 internal sealed record SettingsSyncLocalChange(string Key, JsonNode? Value, bool Removed = false);
 
 /// <param name="Sequence">
-/// 큐 내부 순서.
+/// The order within the queue.
 /// </param>
 /// <param name="EnvironmentId">
-/// 큐에 들어간 시점의 환경ID. 비어 있으면 직렬화하지 않는다.
+/// The environment id at the time the entry was queued; left out of the JSON when there is none.
 /// </param>
 internal sealed record SettingsSyncOutboxEntry(
     string Document,
@@ -28,7 +28,7 @@ internal sealed record SettingsSyncOutboxEntry(
     [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] string? EnvironmentId = null);
 
 /// <summary>
-/// 설정 쓰기 하나.
+/// One settings write.
 /// </summary>
 internal readonly record struct SettingsSyncWrite(
     string Key,

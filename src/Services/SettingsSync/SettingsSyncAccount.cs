@@ -1,6 +1,6 @@
 namespace Galvolia.Api.Services.SettingsSync;
 
 /// <summary>
-/// 설정 동기화가 설정된 계정.
+/// The account that settings sync is set up for.
 /// </summary>
 internal sealed record SettingsSyncAccount(string Id, ISettingsSyncServer Server);

@@ -23,7 +23,7 @@ internal sealed record SettingsSyncStatus(
     public SettingsSyncPartsLeftLocal? PartsLeftLocal { get; init; }
 }
 
-/// <param name="Document">설정 문서 키.</param>
-/// <param name="TooLarge">값 자체가 단일 슬롯보다 큰 항목 수.</param>
-/// <param name="OverLimit">문서 용량 한도로 배치되지 못한 항목 수.</param>
+/// <param name="Document">The settings document key.</param>
+/// <param name="TooLarge">How many items have a value that alone is larger than one slot.</param>
+/// <param name="OverLimit">How many items could not be placed because of the document's size limit.</param>
 internal sealed record SettingsSyncPartsLeftLocal(string Document, int TooLarge, int OverLimit);

@@ -88,7 +88,7 @@ internal abstract class SettingsSyncScopedDocument : SettingsSyncDocument, ISett
         JsonObject values = GetOrAddObject(result, ValuesProperty);
         Overlay(Rules, values, pending, context.EnvironmentId, context.Environments);
 
-        string twin = context.EnvironmentId;
+        string slotEnvironment = context.EnvironmentId;
         foreach (KeyValuePair<string, JsonNode?> pair in local)
         {
             string key = pair.Key;
@@ -104,10 +104,10 @@ internal abstract class SettingsSyncScopedDocument : SettingsSyncDocument, ISett
                     && context.EnableChoice is SettingsSyncEnableChoice.ReplaceCloud)
                 {
                     slots[DefaultProperty] = value?.DeepClone();
-                    RemoveOwnValue(slots, twin);
+                    RemoveOwnValue(slots, slotEnvironment);
                 }
                 else if (scope == SettingSyncScope.All
-                    && (slots.ContainsKey(DefaultProperty) || HasOwnValue(slots, twin)))
+                    && (slots.ContainsKey(DefaultProperty) || HasOwnValue(slots, slotEnvironment)))
                 {
                 }
                 else if (scope == SettingSyncScope.All)
@@ -118,13 +118,13 @@ internal abstract class SettingsSyncScopedDocument : SettingsSyncDocument, ISett
                 else if (scope == SettingSyncScope.OwnEnvironmentOnly
                     && context.EnableChoice is not null)
                 {
-                    GetOrAddObject(slots, EnvironmentsProperty)[twin] = value?.DeepClone();
+                    GetOrAddObject(slots, EnvironmentsProperty)[slotEnvironment] = value?.DeepClone();
                 }
-                else if (scope == SettingSyncScope.OwnEnvironmentOnly && !HasOwnValue(slots, twin))
+                else if (scope == SettingSyncScope.OwnEnvironmentOnly && !HasOwnValue(slots, slotEnvironment))
                 {
                     // Without an enable choice, a local value fills this environment's slot only
                     // when the cloud has none for it.
-                    GetOrAddObject(slots, EnvironmentsProperty)[twin] = value?.DeepClone();
+                    GetOrAddObject(slots, EnvironmentsProperty)[slotEnvironment] = value?.DeepClone();
                 }
             }
         }
@@ -287,7 +287,7 @@ internal abstract class SettingsSyncScopedDocument : SettingsSyncDocument, ISett
         return false;
     }
 
-    // The twin does not have to be this device's environment: an entry written for another
+    // The slotEnvironment does not have to be this device's environment: an entry written for another
     // environment goes to that environment's slot when the rules allow it.
     internal static void Overlay(
         SettingsSyncKeyRules rules,
@@ -304,7 +304,7 @@ internal abstract class SettingsSyncScopedDocument : SettingsSyncDocument, ISett
                 continue;
             }
 
-            string twin = environmentId;
+            string slotEnvironment = environmentId;
             // An entry for another environment is taken only as an environment-slot write, only
             // when the rules allow writing for other environments, and only for a known
             // environment when a set is given.
@@ -317,7 +317,7 @@ internal abstract class SettingsSyncScopedDocument : SettingsSyncDocument, ISett
                     continue;
                 }
 
-                twin = entryEnvironment;
+                slotEnvironment = entryEnvironment;
             }
 
             // Creates empty slots for a missing key; the key is dropped again at the end of the
@@ -334,11 +334,11 @@ internal abstract class SettingsSyncScopedDocument : SettingsSyncDocument, ISett
                     // via RemoveOwnValue.
                     if (entry.Removed)
                     {
-                        RemoveOwnValue(slots, twin);
+                        RemoveOwnValue(slots, slotEnvironment);
                     }
                     else
                     {
-                        GetOrAddObject(slots, EnvironmentsProperty)[twin] = entry.Value?.DeepClone();
+                        GetOrAddObject(slots, EnvironmentsProperty)[slotEnvironment] = entry.Value?.DeepClone();
                     }
 
                     break;
@@ -514,7 +514,7 @@ internal abstract class SettingsSyncScopedDocument : SettingsSyncDocument, ISett
         return result;
     }
 
-    #region 変更の観察
+    #region Change tracking
 
     /// <summary>
     /// Calls nest: recording resumes only once every returned disposable has been disposed.
@@ -688,13 +688,12 @@ internal abstract class SettingsSyncScopedDocument : SettingsSyncDocument, ISett
             JsonObject previous;
             lock (_gate)
             {
-                if (!_lastSeen.TryGetValue(sectionName, out JsonObject snapshot))
+                if (!_lastSeen.TryGetValue(sectionName, out previous))
                 {
                     // A section that is not tracked records nothing.
                     return;
                 }
 
-                previous = snapshot;
                 _lastSeen[sectionName] = current;
             }
 
