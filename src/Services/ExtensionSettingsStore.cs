@@ -83,10 +83,10 @@ public sealed class ExtensionSettingsStore
 
     private void RestoreAll()
     {
-        JsonObject? property = JsonHelper.JsonRestore(_fileName) as JsonObject;
-        if (property != null)
+        JsonObject? restored = JsonHelper.JsonRestore(_fileName) as JsonObject;
+        if (restored != null)
         {
-            _json = property;
+            _json = restored;
         }
     }
 
